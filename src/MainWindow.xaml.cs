@@ -439,11 +439,11 @@ namespace ButtonSettings
                                 break;
 
                             case 1://DEGREES_90
-                                rotate.RotateDirect(ScreenRotate.Direction.DMDO_180);
+                                rotate.RotateDirect(ScreenRotate.Direction.DMDO_90);
                                 break;
 
                             case 2://DEGREES_180
-                                rotate.RotateDirect(ScreenRotate.Direction.DMDO_90);
+                                rotate.RotateDirect(ScreenRotate.Direction.DMDO_180);
                                 break;
 
                             case 3://DEGREES_270
