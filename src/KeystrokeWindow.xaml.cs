@@ -34,13 +34,11 @@ namespace ButtonSettings
         }
 
         /// <summary>
-        /// A press after all keys were released starts a new keystroke. With Alt held, the real
-        /// key comes in SystemKey.
+        /// A press after all keys were released starts a new keystroke.
         /// </summary>
         private void Keystroke_TB_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             e.Handled = true;
-            Key key = (e.Key == Key.System) ? e.SystemKey : e.Key;
             if (e.IsRepeat)
             {
                 return;
@@ -49,6 +47,7 @@ namespace ButtonSettings
             {
                 capturedKeys.Clear();
             }
+            Key key = PressedKey(e);
             heldKeys.Add(key);
             if (!capturedKeys.Contains(key) && (capturedKeys.Count < MaxKeys))
             {
@@ -65,7 +64,15 @@ namespace ButtonSettings
         private void Keystroke_TB_PreviewKeyUp(object sender, KeyEventArgs e)
         {
             e.Handled = true;
-            heldKeys.Remove((e.Key == Key.System) ? e.SystemKey : e.Key);
+            heldKeys.Remove(PressedKey(e));
+        }
+
+        /// <summary>
+        /// With Alt held, the real key comes in SystemKey.
+        /// </summary>
+        private static Key PressedKey(KeyEventArgs e)
+        {
+            return (e.Key == Key.System) ? e.SystemKey : e.Key;
         }
 
         private void OK_Click(object sender, RoutedEventArgs e)

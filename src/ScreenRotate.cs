@@ -74,15 +74,7 @@ namespace ScreenRotate
         /// </summary>
         public void RotateDirect(Direction direction)
         {
-            DEVMODE mode = CurrentMode();
-            if ((mode.dmDisplayOrientation % 2) != ((int)direction % 2))
-            {
-                int width = mode.dmPelsWidth;
-                mode.dmPelsWidth = mode.dmPelsHeight;
-                mode.dmPelsHeight = width;
-            }
-            mode.dmDisplayOrientation = (int)direction;
-            ChangeDisplaySettings(ref mode, 0);
+            Rotate(CurrentMode(), direction);
         }
 
         /// <summary>
@@ -91,7 +83,19 @@ namespace ScreenRotate
         public void AntiClockwise2()
         {
             DEVMODE mode = CurrentMode();
-            RotateDirect((Direction)((mode.dmDisplayOrientation + 1) % 4));
+            Rotate(mode, (Direction)((mode.dmDisplayOrientation + 1) % 4));
+        }
+
+        private static void Rotate(DEVMODE mode, Direction direction)
+        {
+            if ((mode.dmDisplayOrientation % 2) != ((int)direction % 2))
+            {
+                int width = mode.dmPelsWidth;
+                mode.dmPelsWidth = mode.dmPelsHeight;
+                mode.dmPelsHeight = width;
+            }
+            mode.dmDisplayOrientation = (int)direction;
+            ChangeDisplaySettings(ref mode, 0);
         }
 
         private static DEVMODE CurrentMode()
