@@ -293,18 +293,18 @@ namespace ButtonSettings
             string name = "FirstStart";
             string value = "1";
             bool ret = false;
-            RegistryKey regRuin = Registry.CurrentUser.OpenSubKey(subKey);
-            if (regRuin != null)
+            RegistryKey regKey = Registry.CurrentUser.OpenSubKey(subKey);
+            if (regKey != null)
             {
-                value = regRuin.GetValue(name, value).ToString();
-                regRuin.Close();
+                value = regKey.GetValue(name, value).ToString();
+                regKey.Close();
             }
             else
             {
-                regRuin = Registry.CurrentUser.CreateSubKey(subKey);
+                regKey = Registry.CurrentUser.CreateSubKey(subKey);
                 value = "0";
-                regRuin.SetValue(name, value);
-                regRuin.Close();
+                regKey.SetValue(name, value);
+                regKey.Close();
             }
             if (value == "1")
             {
@@ -1689,23 +1689,23 @@ namespace ButtonSettings
             string name = "IE.HTTP";
             string value = "";
             string command = "";
-            string[] char1 = { "\"", "" };
-            RegistryKey regRuin = Registry.CurrentUser.OpenSubKey(subKey);
-            if (regRuin != null)
+            string[] quotes = { "\"", "" };
+            RegistryKey regKey = Registry.CurrentUser.OpenSubKey(subKey);
+            if (regKey != null)
             {
-                name = regRuin.GetValue("ProgId", "IE.HTTP").ToString();
-                regRuin.Close();
+                name = regKey.GetValue("ProgId", "IE.HTTP").ToString();
+                regKey.Close();
             }
-            regRuin = Registry.ClassesRoot.OpenSubKey(String.Format(@"{0}\Shell\Open\Command", name));
-            if (regRuin != null)
+            regKey = Registry.ClassesRoot.OpenSubKey(String.Format(@"{0}\Shell\Open\Command", name));
+            if (regKey != null)
             {
-                value = regRuin.GetValue("", "").ToString();
-                regRuin.Close();
+                value = regKey.GetValue("", "").ToString();
+                regKey.Close();
             }
             // Takes the first non-empty piece of the command split at quotes, so "C:\Apps\web.exe"
             // -url "%1" gives C:\Apps\web.exe and the arguments are dropped. The empty separator
             // is ignored by Split.
-            string[] words = value.Split(char1, StringSplitOptions.RemoveEmptyEntries);
+            string[] words = value.Split(quotes, StringSplitOptions.RemoveEmptyEntries);
             foreach (string word in words)
             {
                 command = word;
@@ -1730,20 +1730,20 @@ namespace ButtonSettings
             string name = "";
             string value = "";
             string command = "";
-            string[] char1 = { "\"", "" };
-            RegistryKey regRuin = Registry.LocalMachine.OpenSubKey(subKey);
-            if (regRuin != null)
+            string[] quotes = { "\"", "" };
+            RegistryKey regKey = Registry.LocalMachine.OpenSubKey(subKey);
+            if (regKey != null)
             {
-                name = regRuin.GetValue("", "").ToString();
-                regRuin.Close();
+                name = regKey.GetValue("", "").ToString();
+                regKey.Close();
                 if (String.Empty != name)
                 {
-                    regRuin = Registry.LocalMachine.OpenSubKey(String.Format(@"{0}\{1}\shell\Open\Command", subKey, name));
-                    if (regRuin != null)
+                    regKey = Registry.LocalMachine.OpenSubKey(String.Format(@"{0}\{1}\shell\Open\Command", subKey, name));
+                    if (regKey != null)
                     {
-                        value = regRuin.GetValue("", "").ToString();
-                        regRuin.Close();
-                        string[] words = value.Split(char1, StringSplitOptions.RemoveEmptyEntries);
+                        value = regKey.GetValue("", "").ToString();
+                        regKey.Close();
+                        string[] words = value.Split(quotes, StringSplitOptions.RemoveEmptyEntries);
                         foreach (string word in words)
                         {
                             command = word;
