@@ -30,14 +30,12 @@ namespace ButtonSettings
         private const UInt32 MAPVK_VK_TO_VSC_EX = 0x04;
 
         /// <summary>
-        /// Key matrix flag for an 0xE0-prefixed scan code. SetKeystrokeWithIndex writes the literal
-        /// 2.
+        /// Key matrix flag for an 0xE0-prefixed scan code.
         /// </summary>
         private const Byte KEY_E0 = 2;
 
         /// <summary>
-        /// Key matrix flag for an 0xE1-prefixed scan code. SetKeystrokeWithIndex writes the literal
-        /// 4.
+        /// Key matrix flag for an 0xE1-prefixed scan code.
         /// </summary>
         private const Byte KEY_E1 = 4;
 
@@ -91,7 +89,7 @@ namespace ButtonSettings
         /// <summary>
         /// The allowed-function masks, indexed by button number minus 1.
         /// </summary>
-        ButtonFunctions[] SupportFunctions = new ButtonFunctions[8];
+        ButtonFunctions[] SupportFunctions = new ButtonFunctions[ButtonNumber];
 
         private const double WindowWidth = 871;
         private const double WindowHeight = 545;
@@ -1510,12 +1508,12 @@ namespace ButtonSettings
                     }
                     else if ((key - 0xE000) < 0x100)
                     {
-                        keymapData[index].Flags = 2;
+                        keymapData[index].Flags = KEY_E0;
                         keymapData[index].MakeCode = (Byte)(key - 0xE000);
                     }
                     else
                     {
-                        keymapData[index].Flags = 4;
+                        keymapData[index].Flags = KEY_E1;
                         keymapData[index].MakeCode = (Byte)(key - 0xE100);
                     }
                     index++;
