@@ -1495,7 +1495,7 @@ namespace ButtonSettings
                 foreach (string str in strkeystroke)
                 {
                     Key Wpfkey = (Key)Enum.Parse(typeof(Key), str);
-                    UInt32 key = WPFKeyToScancode((Key)Wpfkey);
+                    UInt32 key = WPFKeyToScancode(Wpfkey);
                     // With MAPVK_VK_TO_VSC_EX, MapVirtualKey puts an 0xE0 or 0xE1 prefix in the
                     // high byte for extended keys. A plain code is sent with Flags 0. An 0xE0xx
                     // code gets Flags 2 (KEY_E0) and an 0xE1xx code gets Flags 4 (KEY_E1), with
@@ -1524,11 +1524,8 @@ namespace ButtonSettings
             {
                 keymatrixData = new NamedPipeClass.KEYMATRIXTYPE(0, keymapData);
             }
-            {
-                NamedPipeClass.SETKEYMATRIXTYPE temp = new NamedPipeClass.SETKEYMATRIXTYPE(type, keymatrixData);
-                pipeCmd.SetKeyMatrixType = temp;
-                namedpipeClass.SendPipeCommand(pipeCmd);
-            }
+            pipeCmd.SetKeyMatrixType = new NamedPipeClass.SETKEYMATRIXTYPE(type, keymatrixData);
+            namedpipeClass.SendPipeCommand(pipeCmd);
         }
 
         /// <summary>
